@@ -8,7 +8,7 @@ namespace ServerConfigModifier {
 
         static int Main(string[] args) {
 
-            // Exit code 1 is returned unless exactly file, key and replacement are given.
+            // Exit code 1 is returned unless exactly file, key and value are given.
             if (args.Length != 3) {
                 return 1;
             }
@@ -28,7 +28,7 @@ namespace ServerConfigModifier {
                 // Substring match ignoring case under the current culture, so a key also matches
                 // any longer line containing it; only the first matching line is replaced.
                 if (lines[i].IndexOf(key, StringComparison.CurrentCultureIgnoreCase) >= 0) {
-                    lines[i] = value;
+                    lines[i] = string.Format(CONFIG_ENTRY_FORMAT, key, value);
                     wasWritten = true;
                     break;
                 }
