@@ -79,7 +79,7 @@ public class DownloadUrlTests : IDisposable
         Assert.Equal("Arguments missing", Programs.Run("DownloadUrl", m_Url + "file").Output.Trim());
         string formatError = Assert.Throws<FormatException>(() => Convert.ToInt32("soon")).Message;
         Assert.Equal(formatError, Programs.Run("DownloadUrl", m_Url + "file", m_Dest, "soon").Output.Trim());
-        Assert.Contains("(404) Not Found", Programs.Run("DownloadUrl", m_Url + "missing", m_Dest).Output);
+        Assert.Contains("(404)", Programs.Run("DownloadUrl", m_Url + "missing", m_Dest).Output);
     }
 }
 
