@@ -80,6 +80,7 @@ public class DownloadUrlTests : IDisposable
         string formatError = Assert.Throws<FormatException>(() => Convert.ToInt32("soon")).Message;
         Assert.Equal(formatError, Programs.Run("DownloadUrl", m_Url + "file", m_Dest, "soon").Output.Trim());
         Assert.Contains("(404)", Programs.Run("DownloadUrl", m_Url + "missing", m_Dest).Output);
+        Assert.Contains("(404)", Programs.Run("DownloadUrl", m_Url + "missing", m_Dest, "20000").Output);
     }
 }
 

@@ -61,7 +61,11 @@ namespace DownloadUrl
             object sender, 
             AsyncCompletedEventArgs e)
         {
-            // Signalled on success, error or cancel alike.
+            // Signalled on success, error or cancel alike; an error is printed as Main prints its own.
+            if (e.Error != null)
+            {
+                Console.WriteLine(e.Error.Message);
+            }
             m_DownloadCompleted.Set();
         }
     }
